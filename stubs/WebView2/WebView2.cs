@@ -20,13 +20,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private static string loaderFolder;
-
-        public static void SetLoaderDllFolderPath(string folderPath) { loaderFolder = folderPath; }
+        public static void SetLoaderDllFolderPath(string folderPath) {}
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
-            if (!File.Exists(Path.Combine(loaderFolder ?? "", "WebView2Loader.dll"))) { throw new DllNotFoundException("WebView2Loader.dll"); }
             Directory.CreateDirectory(userDataFolder);
             return Task.FromResult(new CoreWebView2Environment());
         }
@@ -77,7 +74,7 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2ProcessFailedKind ProcessFailedKind { get; internal set; }
     }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved, OperationCanceled }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
 
@@ -117,7 +114,7 @@ namespace Microsoft.Web.WebView2.Core
                 this.current = uri;
                 if (source != this.Source) { this.Source = source; SourceChanged?.Invoke(this, EventArgs.Empty); }
                 try { this.document = Fetch(uri); done.IsSuccess = true; }
-                catch (WebException ex) { this.document = ""; done.WebErrorStatus = ex.Status == WebExceptionStatus.NameResolutionFailure ? CoreWebView2WebErrorStatus.HostNameNotResolved : CoreWebView2WebErrorStatus.Unknown; }
+                catch (WebException) { this.document = ""; done.WebErrorStatus = CoreWebView2WebErrorStatus.Unknown; }
                 view.Text = Regex.Replace(Regex.Replace(this.document, "<[^>]*>", " "), @"\s+", " ").Trim();
                 view.Invalidate();
             }
